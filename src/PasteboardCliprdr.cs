@@ -24,7 +24,6 @@ using System.Threading.Tasks;
 using System.Xml;
 
 using AppKit;
-using CoreGraphics;
 using Daldevel.NativeSessions;
 using Foundation;
 using MobileCoreServices;
@@ -734,7 +733,7 @@ internal class PasteboardCliprdr : Cliprdr
                 NativeRdp.WLog_DBG(Tag, filename + " contains an invalid filename component");
                 return false;
             }
-            if (SupportLargeFiles)
+            if (!SupportLargeFiles)
             {
                 if (Utilities.HighDWORD(size) > 0 ||
                     Utilities.LowDWORD(size) >= MAX_FILE_SIZE)
@@ -1153,7 +1152,7 @@ internal class PasteboardCliprdr : Cliprdr
         // deferred publication below (and every later paste of it) only runs
         // on the main thread.
         var formatSnapshot = formatMapping.ToArray();
-        var serverFormatIds = formatMapping.Select(x => x.From); // e.g. [ CF_TEXT, 0xc0c1, 0xc0c2 ]
+        var serverFormatIds = formatMapping.Select(x => x.To); // e.g. [ CF_TEXT, 0xc0c1, 0xc0c2 ]
         var convertableFormats = formatSnapshot.SelectMany(serverFormat => formatters.GetConversionsFrom(serverFormat.To)); // e.g. [ public_utf8, public_rtf ]
         // Standard ids are published under their custom UTI, for example CF_UNICODETEXT as
         // "com.daldevel.rdp.cf-unicodetext", and other ids under their registered name.
@@ -1470,9 +1469,9 @@ internal class PasteboardCliprdr : Cliprdr
         // A direct match is preferred. Otherwise the first remote format, in server list order,
         // that converts to the requested type is used; for example public.utf8 can be served from
         // either CF_TEXT or CF_UNICODETEXT, whichever the server listed first.
-        if (serverFormats.Any(serverFormat => serverFormat.From == formatId))
+        if (serverFormats.Any(serverFormat => serverFormat.To == formatId))
         {
-            serverFormat = serverFormats.First(serverFormat => serverFormat.From == formatId);
+            serverFormat = serverFormats.First(serverFormat => serverFormat.To == formatId);
         }
         else
         {
