@@ -47,6 +47,16 @@ public class PasteboardCliprdrTests
     }
 
     [Fact]
+    public void LocalText_DropsALeadingByteOrderMarkAndEndsCfTextWithNul()
+    {
+        using var harness = new Harness();
+        harness.LocalCopy(("public.utf16-external-plain-text", Utf16("\uFEFFx\ny")));
+        Assert.Equal(Utf16("x\r\ny\0"), harness.Session.Paste("CF_UNICODETEXT"));
+        harness.LocalCopy((Utf8Type, Utf8("a\nb")));
+        Assert.Equal(Utf8("a\r\nb\0"), harness.Session.Paste("CF_TEXT"));
+    }
+
+    [Fact]
     public void RemoteText_AndANamedFormat_ArePastedLocally()
     {
         using var harness = new Harness();
@@ -112,11 +122,11 @@ public class PasteboardCliprdrTests
     }
 
     /// <summary>
-    /// 2x1 DIBs with a 40-byte header, whose pixels are red then green: 8 bpp with a palette, and
-    /// 32 bpp with bit masks.
+    /// 2x1 DIBs with a 40-byte header, whose pixels are green then red: 8 bpp with a palette, and
+    /// 32 bpp with red, green and blue masks.
     /// </summary>
-    private static readonly byte[] PaletteDib = Dib(8, 0, [.. new byte[4], 0, 0, 255, 0, 0, 255, 0, 0, .. new byte[1012]], [1, 2, 0, 0]);
-    private static readonly byte[] BitfieldsDib = Dib(32, 3, [0, 0, 255, 0, 0, 255, 0, 0, 255, 0, 0, 0], [0, 0, 255, 0, 0, 255, 0, 0]);
+    private static readonly byte[] PaletteDib = Dib(8, 0, [.. new byte[4], 0, 0, 255, 0, 0, 255, 0, 0, .. new byte[1012]], [2, 1, 0, 0]);
+    private static readonly byte[] BitfieldsDib = Dib(32, 3, [0, 0, 255, 0, 0, 255, 0, 0, 255, 0, 0, 0], [0, 255, 0, 0, 0, 0, 255, 0]);
 
     public static TheoryData<byte[]> Dibs => [PaletteDib, BitfieldsDib];
 
@@ -139,7 +149,7 @@ public class PasteboardCliprdrTests
         using var harness = new Harness();
         harness.RemoteCopy(("CF_DIB", dib));
         using var pasted = Image.Load<Rgba32>(Harness.Paste("public.tiff"));
-        Assert.Equal([new Rgba32(255, 0, 0), new Rgba32(0, 255, 0)], new[] { pasted[0, 0], pasted[1, 0] });
+        Assert.Equal([new Rgba32(0, 255, 0), new Rgba32(255, 0, 0)], new[] { pasted[0, 0], pasted[1, 0] });
     }
 
     /// <summary>
@@ -149,12 +159,23 @@ public class PasteboardCliprdrTests
 
     [Theory]
     [MemberData(nameof(BadDibs))]
-    public void RemoteDib_ShortOrPastTheEnd_IsRefused(byte[] dib)
+    public void RemoteDib_ShortOrPastTheEnd_IsRefusedBeforeDecoding(byte[] dib)
     {
         using var harness = new Harness();
         harness.RemoteCopy(("CF_DIB", dib));
-        Assert.Null(Harness.Paste("public.tiff"));
+        var log = new StringWriter();
+        var standardError = Console.Error;
+        Console.SetError(log);
+        try
+        {
+            Assert.Null(Harness.Paste("public.tiff"));
+        }
+        finally
+        {
+            Console.SetError(standardError);
+        }
         Assert.Contains("ClientPaste ConversionFailed", harness.Failures);
+        Assert.DoesNotContain("could not build a bitmap", log.ToString());
     }
 
     [Fact]
@@ -186,7 +207,9 @@ public class PasteboardCliprdrTests
         harness.LocalCopy((FileListType, FileList(Path.Combine(source, "a.txt"))));
         Assert.NotNull(harness.Session.Paste("FileGroupDescriptorW"));
         Assert.Equal(BitConverter.GetBytes(5L), harness.Session.RequestFileContents(0, 1, 0, 0));
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         Assert.Null(harness.Session.RequestFileContents(1, 1, 0, 0));
+        Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(5));
     }
 
     [Theory]
@@ -210,7 +233,8 @@ public class PasteboardCliprdrTests
     {
         var source = NewFolder();
         Directory.CreateDirectory(Path.Combine(source, "d"));
-        File.WriteAllText(Path.Combine(source, "d", "b.txt"), "inside");
+        var big = Enumerable.Range(0, 1536 * 1024).Select(i => (byte)(i / 7)).ToArray();
+        File.WriteAllBytes(Path.Combine(source, "d", "b.bin"), big);
         File.WriteAllText(Path.Combine(source, "a.txt"), "hello");
         using var harness = new Harness();
         var changeCount = Harness.Pasteboard.ChangeCount;
@@ -220,7 +244,7 @@ public class PasteboardCliprdrTests
         var plist = XElement.Parse(Encoding.UTF8.GetString(Harness.Paste(Harness.Pasteboard.Types.Single())!));
         var paths = plist.Descendants("string").Select(x => x.Value).ToArray();
         Assert.Equal(["a.txt", "d"], paths.Select(Path.GetFileName));
-        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(paths[1], "b.txt")) && File.ReadAllText(Path.Combine(paths[1], "b.txt")) == "inside", 5000));
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(paths[1], "b.bin")) && File.ReadAllBytes(Path.Combine(paths[1], "b.bin")).SequenceEqual(big), 5000));
         Assert.Equal("hello", File.ReadAllText(paths[0]));
     }
 
