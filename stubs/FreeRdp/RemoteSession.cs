@@ -74,26 +74,38 @@ public sealed class RemoteSession : IDisposable
         thread.Start();
     }
 
-    /// <summary>The context pointer the client is created with.</summary>
+    /// <summary>
+    /// The context pointer the client is created with.
+    /// </summary>
     public nint Context { get; }
 
-    /// <summary>How long each delivery on the channel thread waits first; zero by default.</summary>
+    /// <summary>
+    /// How long each delivery on the channel thread waits first; zero by default.
+    /// </summary>
     public TimeSpan Latency
     {
         get => TimeSpan.FromTicks(Interlocked.Read(ref latencyTicks));
         set => Interlocked.Exchange(ref latencyTicks, value.Ticks);
     }
 
-    /// <summary>The general flags of the server's capabilities that Connect sends; all by default.</summary>
+    /// <summary>
+    /// The general flags of the server's capabilities that Connect sends; all by default.
+    /// </summary>
     public uint ServerGeneralFlags { get; set; } = 0x02 | 0x04 | 0x08 | 0x20;
 
-    /// <summary>The general flags of the client's capabilities.</summary>
+    /// <summary>
+    /// The general flags of the client's capabilities.
+    /// </summary>
     public uint ClientGeneralFlags => Locked(() => clientGeneralFlags);
 
-    /// <summary>How many client format lists arrived.</summary>
+    /// <summary>
+    /// How many client format lists arrived.
+    /// </summary>
     public int FormatListsReceived => Locked(() => formatListsReceived);
 
-    /// <summary>The names of the formats in the client's last format list, in its order.</summary>
+    /// <summary>
+    /// The names of the formats in the client's last format list, in its order.
+    /// </summary>
     public string[] ClientFormats => Locked(() => clientFormats.ConvertAll(f => f.Name).ToArray());
 
     /// <summary>
@@ -206,7 +218,9 @@ public sealed class RemoteSession : IDisposable
         return written;
     }
 
-    /// <summary>Stops the channel thread and frees the GCHandle and the context.</summary>
+    /// <summary>
+    /// Stops the channel thread and frees the GCHandle and the context.
+    /// </summary>
     public void Dispose()
     {
         lock (gate)

@@ -3,9 +3,13 @@
 
 namespace AppKit;
 
-/// <summary>File formats for NSBitmapImageRep.RepresentationUsingTypeProperties.</summary>
+/// <summary>
+/// File formats for NSBitmapImageRep.RepresentationUsingTypeProperties.
+/// </summary>
 public enum NSBitmapImageFileType
 {
-    /// <summary>A Windows BMP file.</summary>
+    /// <summary>
+    /// A Windows BMP file.
+    /// </summary>
     Bmp = 1,
 }

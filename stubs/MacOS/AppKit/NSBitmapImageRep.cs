@@ -10,18 +10,26 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace AppKit;
 
-/// <summary>A decoded bitmap that can be encoded as TIFF or BMP.</summary>
+/// <summary>
+/// A decoded bitmap that can be encoded as TIFF or BMP.
+/// </summary>
 public class NSBitmapImageRep : NSObject
 {
     private readonly Image<Rgba32> image;
 
-    /// <summary>Decodes the image file in the data; throws on bad data.</summary>
+    /// <summary>
+    /// Decodes the image file in the data; throws on bad data.
+    /// </summary>
     public NSBitmapImageRep(NSData data) => image = Image.Load<Rgba32>(data.ToArray());
 
-    /// <summary>The image encoded as a TIFF file.</summary>
+    /// <summary>
+    /// The image encoded as a TIFF file.
+    /// </summary>
     public NSData TiffRepresentation => Encode(new TiffEncoder());
 
-    /// <summary>The image encoded as a 32-bit BMP file, file header included.</summary>
+    /// <summary>
+    /// The image encoded as a 32-bit BMP file, file header included.
+    /// </summary>
     public NSData RepresentationUsingTypeProperties(NSBitmapImageFileType storageType) =>
         Encode(new BmpEncoder { BitsPerPixel = BmpBitsPerPixel.Pixel32 });
 
@@ -32,7 +40,9 @@ public class NSBitmapImageRep : NSObject
         return NSData.FromArray(stream.ToArray());
     }
 
-    /// <summary>Releases the image.</summary>
+    /// <summary>
+    /// Releases the image.
+    /// </summary>
     protected override void Dispose(bool disposing)
     {
         if (disposing)

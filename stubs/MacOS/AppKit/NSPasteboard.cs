@@ -8,29 +8,43 @@ using Foundation;
 
 namespace AppKit;
 
-/// <summary>A thread-safe pasteboard holding items and a change count.</summary>
+/// <summary>
+/// A thread-safe pasteboard holding items and a change count.
+/// </summary>
 public class NSPasteboard : NSObject
 {
     private readonly Lock gate = new();
     private readonly List<NSPasteboardItem> items = [];
     private nint changeCount;
 
-    /// <summary>The pasteboard of the process.</summary>
+    /// <summary>
+    /// The pasteboard of the process.
+    /// </summary>
     public static NSPasteboard GeneralPasteboard { get; } = new();
 
-    /// <summary>How many times the contents were started anew.</summary>
+    /// <summary>
+    /// How many times the contents were started anew.
+    /// </summary>
     public nint ChangeCount => Locked(() => changeCount);
 
-    /// <summary>Types of all items, in order, without repeats.</summary>
+    /// <summary>
+    /// Types of all items, in order, without repeats.
+    /// </summary>
     public string[] Types => Locked(() => items.SelectMany(item => item.Types).Distinct().ToArray());
 
-    /// <summary>A snapshot of the items.</summary>
+    /// <summary>
+    /// A snapshot of the items.
+    /// </summary>
     public NSPasteboardItem[] PasteboardItems => Locked(() => items.ToArray());
 
-    /// <summary>Removes all items and returns the new change count.</summary>
+    /// <summary>
+    /// Removes all items and returns the new change count.
+    /// </summary>
     public nint ClearContents() => DeclareTypes([], null);
 
-    /// <summary>Replaces the items with one declaring the types; returns the new change count.</summary>
+    /// <summary>
+    /// Replaces the items with one declaring the types; returns the new change count.
+    /// </summary>
     public nint DeclareTypes(string[] newTypes, NSObject? newOwner)
     {
         var item = new NSPasteboardItem();
@@ -46,14 +60,18 @@ public class NSPasteboard : NSObject
         }
     }
 
-    /// <summary>Appends the items; the change count stays.</summary>
+    /// <summary>
+    /// Appends the items; the change count stays.
+    /// </summary>
     public bool WriteObjects(NSPasteboardItem[] objects) => Locked(() =>
     {
         items.AddRange(objects);
         return true;
     });
 
-    /// <summary>Puts a copy of the data under the type on the first item.</summary>
+    /// <summary>
+    /// Puts a copy of the data under the type on the first item.
+    /// </summary>
     public bool SetDataForType(NSData data, string dataType) => Locked(() =>
     {
         if (items.Count == 0)
@@ -63,7 +81,9 @@ public class NSPasteboard : NSObject
         return items[0].SetDataForType(data, dataType);
     });
 
-    /// <summary>Returns a copy of the type's data, first asking its provider on the main thread if only promised.</summary>
+    /// <summary>
+    /// Returns a copy of the type's data, first asking its provider on the main thread if only promised.
+    /// </summary>
     public NSData? GetDataForType(string dataType)
     {
         NSPasteboardItem? item;

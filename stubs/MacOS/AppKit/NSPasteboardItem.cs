@@ -6,14 +6,18 @@ using Foundation;
 
 namespace AppKit;
 
-/// <summary>A pasteboard entry: types with data, or promised by a data provider.</summary>
+/// <summary>
+/// A pasteboard entry: types with data, or promised by a data provider.
+/// </summary>
 public class NSPasteboardItem : NSObject
 {
     private readonly List<string> types = [];
     private readonly Dictionary<string, NSData> data = [];
     private readonly Dictionary<string, NSPasteboardItemDataProvider> providers = [];
 
-    /// <summary>Promised and held types, in the order first added.</summary>
+    /// <summary>
+    /// Promised and held types, in the order first added.
+    /// </summary>
     public string[] Types
     {
         get
@@ -25,7 +29,9 @@ public class NSPasteboardItem : NSObject
         }
     }
 
-    /// <summary>Promises the types, to be provided lazily by the provider.</summary>
+    /// <summary>
+    /// Promises the types, to be provided lazily by the provider.
+    /// </summary>
     public bool SetDataProviderForTypes(NSPasteboardItemDataProvider dataProvider, string[] types)
     {
         lock (this.types)
@@ -39,7 +45,9 @@ public class NSPasteboardItem : NSObject
         return true;
     }
 
-    /// <summary>Stores a copy of the data under the type.</summary>
+    /// <summary>
+    /// Stores a copy of the data under the type.
+    /// </summary>
     public bool SetDataForType(NSData data, string type)
     {
         lock (types)

@@ -4,9 +4,13 @@ using Foundation;
 
 namespace AppKit;
 
-/// <summary>Supplies the data of promised types on request.</summary>
+/// <summary>
+/// Supplies the data of promised types on request.
+/// </summary>
 public abstract class NSPasteboardItemDataProvider : NSObject
 {
-    /// <summary>Called on the main thread to set the type's data.</summary>
+    /// <summary>
+    /// Called on the main thread to set the type's data.
+    /// </summary>
     public abstract void ProvideDataForType(NSPasteboard pasteboard, NSPasteboardItem item, string type);
 }

@@ -4,12 +4,16 @@ using System.Runtime.InteropServices;
 
 namespace Foundation;
 
-/// <summary>Bytes in unmanaged memory; frees them on dispose when it owns them.</summary>
+/// <summary>
+/// Bytes in unmanaged memory; frees them on dispose when it owns them.
+/// </summary>
 public class NSData : NSObject
 {
     private bool owned;
 
-    /// <summary>Creates empty data.</summary>
+    /// <summary>
+    /// Creates empty data.
+    /// </summary>
     public NSData()
     {
     }
@@ -21,22 +25,29 @@ public class NSData : NSObject
         this.owned = owned;
     }
 
-    /// <summary>Frees owned memory when the data was not disposed.</summary>
-    ~NSData() => Dispose(false);
-
-    /// <summary>Address of the first byte; 0 when empty.</summary>
+    /// <summary>
+    /// Address of the first byte; 0 when empty.
+    /// </summary>
     public nint Bytes { get; private set; }
 
-    /// <summary>Number of bytes.</summary>
+    /// <summary>
+    /// Number of bytes.
+    /// </summary>
     public nuint Length { get; private set; }
 
-    /// <summary>Copies length bytes at the address into memory the data owns.</summary>
+    /// <summary>
+    /// Copies length bytes at the address into memory the data owns.
+    /// </summary>
     public static NSData FromBytes(nint bytes, nuint length) => FromArray(new NSData(bytes, length, false).ToArray());
 
-    /// <summary>Wraps the caller's memory; frees it on dispose if freeWhenDone.</summary>
+    /// <summary>
+    /// Wraps the caller's memory; frees it on dispose if freeWhenDone.
+    /// </summary>
     public static NSData FromBytesNoCopy(nint bytes, nuint length, bool freeWhenDone) => new(bytes, length, freeWhenDone);
 
-    /// <summary>Copies the array into memory the data owns.</summary>
+    /// <summary>
+    /// Copies the array into memory the data owns.
+    /// </summary>
     public static NSData FromArray(byte[] buffer)
     {
         var bytes = Marshal.AllocHGlobal(buffer.Length);
@@ -44,7 +55,9 @@ public class NSData : NSObject
         return new(bytes, (nuint)buffer.Length, true);
     }
 
-    /// <summary>Copies the bytes into a new array.</summary>
+    /// <summary>
+    /// Copies the bytes into a new array.
+    /// </summary>
     public byte[] ToArray()
     {
         var buffer = new byte[Length];
@@ -55,7 +68,9 @@ public class NSData : NSObject
         return buffer;
     }
 
-    /// <summary>Frees owned memory and leaves the data empty.</summary>
+    /// <summary>
+    /// Frees owned memory and leaves the data empty.
+    /// </summary>
     protected override void Dispose(bool disposing)
     {
         if (owned)

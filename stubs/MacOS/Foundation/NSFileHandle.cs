@@ -5,14 +5,18 @@ using System.IO;
 
 namespace Foundation;
 
-/// <summary>An open file to seek in and read from.</summary>
+/// <summary>
+/// An open file to seek in and read from.
+/// </summary>
 public class NSFileHandle : NSObject
 {
     private readonly FileStream stream;
 
     private NSFileHandle(FileStream stream) => this.stream = stream;
 
-    /// <summary>Opens the file for reading, or returns null.</summary>
+    /// <summary>
+    /// Opens the file for reading, or returns null.
+    /// </summary>
     public static NSFileHandle? OpenRead(string path)
     {
         try
@@ -25,7 +29,9 @@ public class NSFileHandle : NSObject
         }
     }
 
-    /// <summary>Moves to the offset; error is set when that fails.</summary>
+    /// <summary>
+    /// Moves to the offset; error is set when that fails.
+    /// </summary>
     public void Seek(ulong offset, out NSError? error)
     {
         error = null;
@@ -39,7 +45,9 @@ public class NSFileHandle : NSObject
         }
     }
 
-    /// <summary>Reads up to length bytes; on failure sets error and returns empty data.</summary>
+    /// <summary>
+    /// Reads up to length bytes; on failure sets error and returns empty data.
+    /// </summary>
     public NSData Read(nuint length, ref NSError? error)
     {
         try
@@ -56,7 +64,9 @@ public class NSFileHandle : NSObject
         }
     }
 
-    /// <summary>Closes the file.</summary>
+    /// <summary>
+    /// Closes the file.
+    /// </summary>
     protected override void Dispose(bool disposing)
     {
         if (disposing)

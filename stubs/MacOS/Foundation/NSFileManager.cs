@@ -5,20 +5,28 @@ using System.IO;
 
 namespace Foundation;
 
-/// <summary>Answers questions about files and folders.</summary>
+/// <summary>
+/// Answers questions about files and folders.
+/// </summary>
 public class NSFileManager : NSObject
 {
-    /// <summary>The shared instance; disposing it leaves it usable.</summary>
+    /// <summary>
+    /// The shared instance; disposing it leaves it usable.
+    /// </summary>
     public static NSFileManager DefaultManager { get; } = new();
 
-    /// <summary>Tells whether a file or folder exists, and if it is a folder.</summary>
+    /// <summary>
+    /// Tells whether a file or folder exists, and if it is a folder.
+    /// </summary>
     public bool FileExists(string path, ref bool isDirectory)
     {
         isDirectory = Directory.Exists(path);
         return isDirectory || File.Exists(path);
     }
 
-    /// <summary>Returns size and last write time, or null and an error.</summary>
+    /// <summary>
+    /// Returns size and last write time, or null and an error.
+    /// </summary>
     public NSFileAttributes? GetAttributes(string path, out NSError? error)
     {
         error = null;

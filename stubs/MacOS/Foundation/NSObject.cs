@@ -6,10 +6,14 @@ using System.Threading;
 
 namespace Foundation;
 
-/// <summary>Base of the stand-in objects.</summary>
+/// <summary>
+/// Base of the stand-in objects.
+/// </summary>
 public class NSObject : IDisposable
 {
-    /// <summary>Runs the action on the main thread, waits, and rethrows its exception.</summary>
+    /// <summary>
+    /// Runs the action on the main thread, waits, and rethrows its exception.
+    /// </summary>
     public void InvokeOnMainThread(Action action)
     {
         if (NSRunLoop.IsMainThread)
@@ -38,17 +42,23 @@ public class NSObject : IDisposable
         failure?.Throw();
     }
 
-    /// <summary>Queues the action on the main thread and returns at once.</summary>
+    /// <summary>
+    /// Queues the action on the main thread and returns at once.
+    /// </summary>
     public void BeginInvokeOnMainThread(Action action) => NSRunLoop.Post(action);
 
-    /// <summary>Releases what the object holds.</summary>
+    /// <summary>
+    /// Releases what the object holds.
+    /// </summary>
     public void Dispose()
     {
         Dispose(true);
         GC.SuppressFinalize(this);
     }
 
-    /// <summary>Releases what the object holds; nothing in NSObject.</summary>
+    /// <summary>
+    /// Releases what the object holds; nothing in NSObject.
+    /// </summary>
     protected virtual void Dispose(bool disposing)
     {
     }

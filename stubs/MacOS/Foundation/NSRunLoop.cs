@@ -6,7 +6,9 @@ using System.Threading;
 
 namespace Foundation;
 
-/// <summary>The main run loop: a background thread running queued actions in order.</summary>
+/// <summary>
+/// The main run loop: a background thread running queued actions in order.
+/// </summary>
 public class NSRunLoop : NSObject
 {
     private static readonly BlockingCollection<Action> Queue = new();
@@ -16,7 +18,9 @@ public class NSRunLoop : NSObject
     {
     }
 
-    /// <summary>The run loop of the main thread.</summary>
+    /// <summary>
+    /// The run loop of the main thread.
+    /// </summary>
     public static NSRunLoop Main { get; } = new();
 
     internal static bool IsMainThread => Thread.CurrentThread == Loop;
