@@ -1302,8 +1302,16 @@ internal class PasteboardCliprdr : Cliprdr
                             // The container is stored before the pasteboard is written, so file
                             // contents responses can find their requests as soon as a paste
                             // starts.
-                            currentServerFiles = fileRequest.FileRequestContainer;
-                            currentServerFiles.Init();
+                            var previous = Interlocked.Exchange(ref currentServerFiles, fileRequest.FileRequestContainer);
+                            if (!IsCurrentPublication(version))
+                            {
+                                // A newer publication started meanwhile: its value is put back and
+                                // this container is released.
+                                Interlocked.CompareExchange(ref currentServerFiles, previous, fileRequest.FileRequestContainer);
+                                fileRequest.FileRequestContainer.Dispose();
+                                return;
+                            }
+                            fileRequest.FileRequestContainer.Init();
                             MainThread.InvokeOnMainThread(() =>
                             {
                                 if (!IsCurrentPublication(version))
@@ -1404,13 +1412,13 @@ internal class PasteboardCliprdr : Cliprdr
                     if (error is not null)
                     {
                         NativeRdp.WLog_WARN(Tag, $"Failed to seek handle ({error})");
-                        return (ChannelError)SendFileContentsResponse(response);
+                        return (ChannelError)SendFileContentsResponseError(fileContentsRequest.streamId);
                     }
                     using var data = handle.Read(fileContentsRequest.cbRequested, ref error);
                     if (error is not null)
                     {
                         NativeRdp.WLog_WARN(Tag, $"Failed to read from handle ({error})");
-                        return (ChannelError)SendFileContentsResponse(response);
+                        return (ChannelError)SendFileContentsResponseError(fileContentsRequest.streamId);
                     }
                     // Near the end of the file the read can return fewer bytes than requested, and
                     // cbRequested is set to the actual count; data.Bytes remains valid until data
