@@ -78,7 +78,7 @@ internal class PasteboardCliprdr : Cliprdr
     /// "com.daldevel.rdp.dev-serverfilelist"; when SendFormatList later maps it back to
     /// "DEV_SERVERFILELIST", it knows the pasteboard holds a remote file list.
     /// </summary>
-    private const string ServerFileListSentinal = "DEV_SERVERFILELIST";
+    private const string ServerFileListSentinel = "DEV_SERVERFILELIST";
 
     /// <summary>
     /// Set by OnServerFormatDataResponse and on dispose, reset before each format data request, and
@@ -287,9 +287,9 @@ internal class PasteboardCliprdr : Cliprdr
         if (str is not null)
         {
             str = str.Replace("\r\n", "\n");
-            var size2 = Encoding.UTF8.GetByteCount(str);
-            result = ClipboardBuffer.WithLength((uint)size2);
-            Marshal.Copy(Encoding.UTF8.GetBytes(str), 0, result.Handle, size2);
+            var byteCount = Encoding.UTF8.GetByteCount(str);
+            result = ClipboardBuffer.WithLength((uint)byteCount);
+            Marshal.Copy(Encoding.UTF8.GetBytes(str), 0, result.Handle, byteCount);
         }
         return result;
     }
@@ -314,9 +314,9 @@ internal class PasteboardCliprdr : Cliprdr
         if (str is not null)
         {
             str = str.Replace("\r\n", "\n");
-            var size2 = Encoding.Unicode.GetByteCount(str);
-            result = ClipboardBuffer.WithLength((uint)size2);
-            Marshal.Copy(Encoding.Unicode.GetBytes(str), 0, result.Handle, size2);
+            var byteCount = Encoding.Unicode.GetByteCount(str);
+            result = ClipboardBuffer.WithLength((uint)byteCount);
+            Marshal.Copy(Encoding.Unicode.GetBytes(str), 0, result.Handle, byteCount);
         }
         return result;
     }
@@ -337,10 +337,10 @@ internal class PasteboardCliprdr : Cliprdr
         if (str is not null)
         {
             str = str.Replace("\n", "\r\n");
-            var size2 = Encoding.UTF8.GetByteCount(str);
-            result = ClipboardBuffer.WithLength((uint)(size2 + 1));
-            Marshal.Copy(Encoding.UTF8.GetBytes(str), 0, result.Handle, size2);
-            Marshal.WriteByte(result.Handle, size2, 0);
+            var byteCount = Encoding.UTF8.GetByteCount(str);
+            result = ClipboardBuffer.WithLength((uint)(byteCount + 1));
+            Marshal.Copy(Encoding.UTF8.GetBytes(str), 0, result.Handle, byteCount);
+            Marshal.WriteByte(result.Handle, byteCount, 0);
         }
         return result;
     }
@@ -373,11 +373,11 @@ internal class PasteboardCliprdr : Cliprdr
             {
                 bomOffset = 2;
             }
-            var size2 = utf16Bytes.Length - bomOffset;
-            result = ClipboardBuffer.WithLength((uint)(size2 + 2));
-            Marshal.Copy(utf16Bytes, bomOffset, result.Handle, size2);
-            Marshal.WriteByte(result.Handle, size2, 0);
-            Marshal.WriteByte(result.Handle, size2 + 1, 0);
+            var byteCount = utf16Bytes.Length - bomOffset;
+            result = ClipboardBuffer.WithLength((uint)(byteCount + 2));
+            Marshal.Copy(utf16Bytes, bomOffset, result.Handle, byteCount);
+            Marshal.WriteByte(result.Handle, byteCount, 0);
+            Marshal.WriteByte(result.Handle, byteCount + 1, 0);
         }
         return result;
     }
@@ -426,10 +426,10 @@ internal class PasteboardCliprdr : Cliprdr
                 // above; for example offsets 105 and 205 yield 100 bytes.
                 var htmlBytes = new Span<byte>(IntPtr.Add(srcData, fragment.StartHtml).ToPointer(), fragment.EndHtml - fragment.StartHtml);
                 var html = Encoding.UTF8.GetString(htmlBytes).Replace("\r\n", "\n");
-                var size2 = Encoding.UTF8.GetByteCount(html);
-                result = ClipboardBuffer.WithLength((uint)(size2 + 1));
-                Marshal.Copy(Encoding.UTF8.GetBytes(html), 0, result.Handle, size2);
-                Marshal.WriteByte(result.Handle, size2, 0);
+                var byteCount = Encoding.UTF8.GetByteCount(html);
+                result = ClipboardBuffer.WithLength((uint)(byteCount + 1));
+                Marshal.Copy(Encoding.UTF8.GetBytes(html), 0, result.Handle, byteCount);
+                Marshal.WriteByte(result.Handle, byteCount, 0);
             }
         }
         else if (from == Clipboard.GetFormatId(public_html))
@@ -437,10 +437,10 @@ internal class PasteboardCliprdr : Cliprdr
             // The CF_HTML header offsets are computed by CfHtmlFormat.Create from the decoded
             // text.
             var html = CfHtmlFormat.Create(Encoding.UTF8.GetString(bytes).TrimFromZero());
-            var size2 = Encoding.UTF8.GetByteCount(html);
-            result = ClipboardBuffer.WithLength((uint)(size2 + 1));
-            Marshal.Copy(Encoding.UTF8.GetBytes(html), 0, result.Handle, size2);
-            Marshal.WriteByte(result.Handle, size2, 0);
+            var byteCount = Encoding.UTF8.GetByteCount(html);
+            result = ClipboardBuffer.WithLength((uint)(byteCount + 1));
+            Marshal.Copy(Encoding.UTF8.GetBytes(html), 0, result.Handle, byteCount);
+            Marshal.WriteByte(result.Handle, byteCount, 0);
         }
         return result;
     }
@@ -541,16 +541,16 @@ internal class PasteboardCliprdr : Cliprdr
             MainThread.InvokeOnMainThread(() =>
             {
                 using var bitmap = new NSBitmapImageRep(tiffData);
-                using var pngData = bitmap.RepresentationUsingTypeProperties(NSBitmapImageFileType.Bmp);
+                using var bmpData = bitmap.RepresentationUsingTypeProperties(NSBitmapImageFileType.Bmp);
                 // CF_DIB is a packed DIB; skip the 14-byte file header that the
                 // BMP writer prepends.
-                if ((int)pngData.Length < Marshal.SizeOf<BITMAPFILEHEADER>())
+                if ((int)bmpData.Length < Marshal.SizeOf<BITMAPFILEHEADER>())
                 {
                     return;
                 }
                 result = ClipboardBuffer.CopyFrom(
-                    pngData.Bytes + Marshal.SizeOf<BITMAPFILEHEADER>(),
-                    (uint)pngData.Length - (uint)Marshal.SizeOf<BITMAPFILEHEADER>()
+                    bmpData.Bytes + Marshal.SizeOf<BITMAPFILEHEADER>(),
+                    (uint)bmpData.Length - (uint)Marshal.SizeOf<BITMAPFILEHEADER>()
                 );
             });
         }
@@ -593,7 +593,7 @@ internal class PasteboardCliprdr : Cliprdr
             // bfOffBits = 40 + 1024 + 14 = 1078, while bfSize is the DIB size plus 14.
             var imageSize = size + (uint)Marshal.SizeOf<BITMAPFILEHEADER>();
             pixelsOffset += Marshal.SizeOf<BITMAPFILEHEADER>();
-            var header2 = new BITMAPFILEHEADER
+            var fileHeader = new BITMAPFILEHEADER
             {
                 bfType = 0x4d42, // "BM"
                 bfSize = imageSize,
@@ -605,15 +605,15 @@ internal class PasteboardCliprdr : Cliprdr
                 $"dimensions={header.biWidth}x{header.biHeight} planes={header.biPlanes} " +
                 $"bpp={header.biBitCount} compression={header.biCompression} " +
                 $"sizeImage={header.biSizeImage} clrUsed={header.biClrUsed} " +
-                $"bfOffBits={header2.bfOffBits} bmpFileSize={imageSize}"
+                $"bfOffBits={fileHeader.bfOffBits} bmpFileSize={imageSize}"
             );
             // An offset past the end would make the decoder read outside the buffer, so such input
             // is rejected.
-            if (header2.bfOffBits > imageSize)
+            if (fileHeader.bfOffBits > imageSize)
             {
                 NativeRdp.WLog_WARN(
                     Tag,
-                    $"DIB->TIFF: computed pixel offset {header2.bfOffBits} exceeds bitmap size {imageSize}"
+                    $"DIB->TIFF: computed pixel offset {fileHeader.bfOffBits} exceeds bitmap size {imageSize}"
                 );
                 return ClipboardBuffer.Empty();
             }
@@ -622,7 +622,7 @@ internal class PasteboardCliprdr : Cliprdr
             var pBitmap = Marshal.AllocHGlobal((int)imageSize);
             try
             {
-                Marshal.StructureToPtr(header2, pBitmap, false);
+                Marshal.StructureToPtr(fileHeader, pBitmap, false);
                 pSrcData.CopyTo(IntPtr.Add(
                         pBitmap, Marshal.SizeOf<BITMAPFILEHEADER>()),
                     (int)size,
@@ -651,7 +651,7 @@ internal class PasteboardCliprdr : Cliprdr
                     $"CF_DIB->TIFF: could not build a bitmap from the DIB " +
                     $"(biSize={header.biSize} {header.biWidth}x{header.biHeight} " +
                     $"bpp={header.biBitCount} compression={header.biCompression} " +
-                    $"bfOffBits={header2.bfOffBits}): {ex.Message}"
+                    $"bfOffBits={fileHeader.bfOffBits}): {ex.Message}"
                 );
                 return ClipboardBuffer.Empty();
             }
@@ -875,7 +875,7 @@ internal class PasteboardCliprdr : Cliprdr
             // turned back into their CF names.
             var types = Monitor.Pasteboard.Types.Where(uti => !string.IsNullOrEmpty(uti) && !uti.StartsWith("dyn"));
             types = types.Select(uti => !IsCustomUti(uti) ? uti : CfFormatStringForUti(uti));
-            if (types.Contains(ServerFileListSentinal))
+            if (types.Contains(ServerFileListSentinel))
             {
                 // We never set NSFilenamesPboardType, only the dynamic UTI, so
                 // don't mistakenly advertise that format.
@@ -1153,17 +1153,17 @@ internal class PasteboardCliprdr : Cliprdr
         // on the main thread.
         var formatSnapshot = formatMapping.ToArray();
         var serverFormatIds = formatMapping.Select(x => x.To); // e.g. [ CF_TEXT, 0xc0c1, 0xc0c2 ]
-        var convertableFormats = formatSnapshot.SelectMany(serverFormat => formatters.GetConversionsFrom(serverFormat.To)); // e.g. [ public_utf8, public_rtf ]
+        var convertibleFormats = formatSnapshot.SelectMany(serverFormat => formatters.GetConversionsFrom(serverFormat.To)); // e.g. [ public_utf8, public_rtf ]
         // Standard ids are published under their custom UTI, for example CF_UNICODETEXT as
         // "com.daldevel.rdp.cf-unicodetext", and other ids under their registered name.
-        pasteboardFormatNames = serverFormatIds.Concat(convertableFormats)
+        pasteboardFormatNames = serverFormatIds.Concat(convertibleFormats)
             .Distinct().Distinct().Select(clientFormat => { return !IsCfStandardFormat(clientFormat) ? Clipboard.GetFormatName(clientFormat) : UtiStringForCfFormat(Clipboard.GetFormatName(clientFormat)); })
             .Where(x => !string.IsNullOrEmpty(x));
         // The sentinel UTI travels with the file-list types so that SendFormatList can recognise
         // this content later.
         if (pasteboardFormatNames.Any(x => x == NSFilenamesPboardType || x == dynamicFileList))
         {
-            pasteboardFormatNames = pasteboardFormatNames.Append(UtiStringForCfFormat(ServerFileListSentinal));
+            pasteboardFormatNames = pasteboardFormatNames.Append(UtiStringForCfFormat(ServerFileListSentinel));
         }
         var promisedTypes = pasteboardFormatNames.ToArray();
         // When nothing can be promised, SendFormatListResponse is never called.
@@ -1261,7 +1261,7 @@ internal class PasteboardCliprdr : Cliprdr
             // is not lost.
             DataReadyEvent.Reset();
             // First throws when no mapping has FileGroupDescriptorW as its local id.
-            var formatMapping2 = formatSnapshot.First(serverFormat => serverFormat.To == clipboard.RegisterFormat(FileGroupDescriptorW));
+            var fileListFormat = formatSnapshot.First(serverFormat => serverFormat.To == clipboard.RegisterFormat(FileGroupDescriptorW));
             // The request and the wait for its response run on a background task, so this handler
             // returns without blocking.
             Task.Run(() =>
@@ -1271,8 +1271,8 @@ internal class PasteboardCliprdr : Cliprdr
                     return;
                 }
                 var stopWatch = Stopwatch.StartNew();
-                // formatMapping2.From is the remote id, since the server is asked by its own id.
-                SendFormatDataRequest(formatMapping2.From);
+                // fileListFormat.From is the remote id, since the server is asked by its own id.
+                SendFormatDataRequest(fileListFormat.From);
                 if (!DataReadyEvent.Wait(Settings.RenderTimeout))
                 {
                     RaiseOnClipboardOperationFailed(ClipboardOperation.ServerCopy, ClipboardFailureEventArgs.FailureReason.Timeout);
