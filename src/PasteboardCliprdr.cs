@@ -420,7 +420,7 @@ internal class PasteboardCliprdr : Cliprdr
             if (CfHtmlFormat.TryFromBytes(srcData, size, out var fragment)
                 && fragment.StartHtml >= 0
                 && fragment.StartHtml <= fragment.EndHtml
-                && (long)fragment.EndHtml <= size)
+                && fragment.EndHtml <= size)
             {
                 // The slice runs from StartHtml to EndHtml, with both offsets checked against size
                 // above; for example offsets 105 and 205 yield 100 bytes.
@@ -749,8 +749,8 @@ internal class PasteboardCliprdr : Cliprdr
             fileDescriptor.fileAttributes = (uint)(isDirectory ? 0x10 : 0x80);
             fileDescriptor.reserved2 = new byte[16];
             fileDescriptor.lastWriteTime = Utilities.MakeULONG(time.dwLowDateTime, time.dwHighDateTime);
-            fileDescriptor.fileSizeHigh = Utilities.HighDWORD((ulong)size);
-            fileDescriptor.fileSizeLow = Utilities.LowDWORD((ulong)size);
+            fileDescriptor.fileSizeHigh = Utilities.HighDWORD(size);
+            fileDescriptor.fileSizeLow = Utilities.LowDWORD(size);
             // 520 bytes hold 260 UTF-16 units; at most 518 bytes are copied so the last two stay
             // zero as the terminator. A 300-character name, which is 600 bytes, is cut to 259
             // characters.
@@ -1128,7 +1128,6 @@ internal class PasteboardCliprdr : Cliprdr
         currentServerFiles?.Dispose();
         currentServerFiles = null;
         var formatMapping = new List<ClipboardFormatterKey>();
-        IEnumerable<string>? pasteboardFormatNames = null;
         // A named format is registered locally by name and paired with its remote id. An unnamed
         // format is kept only when it is standard, with the same id on both sides; any other is
         // dropped. Each entry is disposed after use.
@@ -1156,8 +1155,8 @@ internal class PasteboardCliprdr : Cliprdr
         var convertibleFormats = formatSnapshot.SelectMany(serverFormat => formatters.GetConversionsFrom(serverFormat.To)); // e.g. [ public_utf8, public_rtf ]
         // Standard ids are published under their custom UTI, for example CF_UNICODETEXT as
         // "com.daldevel.rdp.cf-unicodetext", and other ids under their registered name.
-        pasteboardFormatNames = serverFormatIds.Concat(convertibleFormats)
-            .Distinct().Distinct().Select(clientFormat => { return !IsCfStandardFormat(clientFormat) ? Clipboard.GetFormatName(clientFormat) : UtiStringForCfFormat(Clipboard.GetFormatName(clientFormat)); })
+        IEnumerable<string> pasteboardFormatNames = serverFormatIds.Concat(convertibleFormats)
+            .Distinct().Select(clientFormat => { return !IsCfStandardFormat(clientFormat) ? Clipboard.GetFormatName(clientFormat) : UtiStringForCfFormat(Clipboard.GetFormatName(clientFormat)); })
             .Where(x => !string.IsNullOrEmpty(x));
         // The sentinel UTI travels with the file-list types so that SendFormatList can recognise
         // this content later.
