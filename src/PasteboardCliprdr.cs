@@ -1093,8 +1093,7 @@ internal class PasteboardCliprdr : Cliprdr
 
     protected override ChannelError OnServerFormatDataResponse(CLIPRDR_FORMAT_DATA_RESPONSE formatDataResponse)
     {
-        // CB_RESPONSE_OK
-        if (formatDataResponse.common.msgFlags == 1)
+        if (formatDataResponse.common.msgFlags == (ushort)MessageFlags.ResponseOk)
         {
             // The response data is copied into a buffer owned here; the waiting render path reads
             // and then disposes it.
@@ -1365,7 +1364,7 @@ internal class PasteboardCliprdr : Cliprdr
             common =
             {
                 msgType = 9, // CB_FILECONTENTS_RESPONSE
-                msgFlags = 1 // CB_RESPONSE_OK
+                msgFlags = (ushort)MessageFlags.ResponseOk
             },
             streamId = fileContentsRequest.streamId
         };
